@@ -149,6 +149,7 @@ namespace CmOcrService.Impl
 
             byte[] buffer = new byte[len];
             Marshal.Copy(ptr, buffer, 0, len);
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             Encoding chinese = Encoding.GetEncoding(936);
 
             return chinese.GetString(buffer);
@@ -302,6 +303,7 @@ namespace CmOcrService.Impl
 
         int IOcrService.RemoveProcessCallBack()
         {
+            processCallBack -= callback;
             return 0;
         }
 
@@ -353,7 +355,7 @@ namespace CmOcrService.Impl
         private ProcessCallBackDelegate _processCallBackEvent;
         private void callback(int current, int total)
         {
-            _processCallBackEvent?.Invoke(total, current, 0, 0);
+            _processCallBackEvent?.Invoke(current, total, 0, 0);
         }
     }
 }
