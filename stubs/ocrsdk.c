@@ -1,0 +1,342 @@
+/*
+ * Stand-in for the vendor OCR SDK OCR\CmOCRSDK_IRIS.dll, which can't be had here.
+ * It has only the functions that the C# code calls, with the ABI that its DllImports marshal,
+ * and hands the work on: recognition, PDF and orientation to Tesseract, images to Leptonica,
+ * .xlsx to libxlsxwriter, .docx to a minimal OOXML package written with libzip.
+ * The SDK holds global state: one caller at a time.
+ */
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <strings.h>
+#include <tesseract/capi.h>
+#include <leptonica/allheaders.h>
+#include <xlsxwriter.h>
+#include <zip.h>
+
+typedef int (*iris_callback)(int pos, int page, int state, int nThreadIndex);
+
+/* What a recognition writes. */
+enum { TXT, DOCX, XLSX, PDF, PDF_TEXT };
+
+static TessBaseAPI *api;       /* the recognition engine, loaded for lang */
+static char lang[256];
+static TessBaseAPI *osd;       /* the orientation engine, also used to list the languages */
+static char **files;           /* the recognition list */
+static int nfiles;
+static iris_callback progress;
+static volatile int cancelled;
+static int pdf_type = 1;
+
+/* Loads the engine for a Tesseract language (codes joined by '+'); 0 on success. */
+static int engine(const char *code)
+{
+    if (!code || !*code)
+        return -1;
+    if (api && !strcmp(lang, code))
+        return 0;
+    if (!api)
+        api = TessBaseAPICreate();
+    lang[0] = 0;
+    if (TessBaseAPIInit3(api, NULL, code))
+        return -1;
+    TessBaseAPISetVariable(api, "debug_file", "/dev/null");
+    snprintf(lang, sizeof lang, "%s", code);
+    return 0;
+}
+
+static TessBaseAPI *osd_engine(void)
+{
+    if (!osd)
+    {
+        osd = TessBaseAPICreate();
+        if (TessBaseAPIInit3(osd, NULL, "osd"))
+        {
+            TessBaseAPIDelete(osd);
+            osd = NULL;
+        }
+    }
+    return osd;
+}
+
+static void clear_list(void)
+{
+    while (nfiles > 0)
+        free(files[--nfiles]);
+}
+
+static void stop_engines(void)
+{
+    if (api)
+        TessBaseAPIDelete(api);
+    if (osd)
+        TessBaseAPIDelete(osd);
+    api = osd = NULL;
+    lang[0] = 0;
+}
+
+static int ext_is(const char *path, const char *ext)
+{
+    size_t n = strlen(path), m = strlen(ext);
+    return n >= m && !strcasecmp(path + n - m, ext);
+}
+
+/* The next line of *text that isn't empty, or NULL. */
+static char *next_line(char **text)
+{
+    char *line;
+    while ((line = strsep(text, "\n")) && !*line)
+        ;
+    return line;
+}
+
+static int write_txt(const char *dst, const char *text)
+{
+    FILE *f = fopen(dst, "wb");
+    int ok = f && fputs(text, f) >= 0;
+    return f && !fclose(f) && ok;
+}
+
+static int write_xlsx(const char *dst, char *text)
+{
+    lxw_workbook *book = workbook_new(dst);
+    lxw_worksheet *sheet = book ? workbook_add_worksheet(book, NULL) : NULL;
+    char *line;
+    int row = 0;
+    if (!sheet)
+        return 0;
+    while ((line = next_line(&text)))
+        worksheet_write_string(sheet, row++, 0, line, NULL);
+    return workbook_close(book) == LXW_NO_ERROR;
+}
+
+static int add_part(zip_t *zip, const char *name, const char *data, size_t size)
+{
+    zip_source_t *src = zip_source_buffer(zip, data, size, 0);
+    if (src && zip_file_add(zip, name, src, ZIP_FL_OVERWRITE) >= 0)
+        return 1;
+    zip_source_free(src);
+    return 0;
+}
+
+#define XML_HEAD "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>"
+#define OOXML "http://schemas.openxmlformats.org/"
+
+static int write_docx(const char *dst, char *text)
+{
+    static const char types[] = XML_HEAD "<Types xmlns=\"" OOXML "package/2006/content-types\">"
+        "<Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/>"
+        "<Default Extension=\"xml\" ContentType=\"application/xml\"/>"
+        "<Override PartName=\"/word/document.xml\" ContentType=\"application/"
+        "vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml\"/></Types>";
+    static const char rels[] = XML_HEAD "<Relationships xmlns=\"" OOXML "package/2006/relationships\">"
+        "<Relationship Id=\"rId1\" Type=\"" OOXML "officeDocument/2006/relationships/officeDocument\""
+        " Target=\"word/document.xml\"/></Relationships>";
+    char *doc, *line, *c;
+    size_t size;
+    int err, ok;
+    FILE *f = open_memstream(&doc, &size);
+    zip_t *zip;
+    fputs(XML_HEAD "<w:document xmlns:w=\"" OOXML "wordprocessingml/2006/main\"><w:body>", f);
+    while ((line = next_line(&text)))
+    {
+        fputs("<w:p><w:r><w:t xml:space=\"preserve\">", f);
+        for (c = line; *c; c++)
+            fputs(*c == '&' ? "&amp;" : *c == '<' ? "&lt;" : *c == '>' ? "&gt;" : (char[]){ *c, 0 }, f);
+        fputs("</w:t></w:r></w:p>", f);
+    }
+    fputs("</w:body></w:document>", f);
+    fclose(f);
+    zip = zip_open(dst, ZIP_CREATE | ZIP_TRUNCATE, &err);
+    ok = zip && add_part(zip, "[Content_Types].xml", types, sizeof types - 1)
+        && add_part(zip, "_rels/.rels", rels, sizeof rels - 1)
+        && add_part(zip, "word/document.xml", doc, size);
+    if (zip && (!ok || zip_close(zip) < 0))
+    {
+        zip_discard(zip);
+        ok = 0;
+    }
+    free(doc);
+    return ok;
+}
+
+/*
+ * Recognises the files in order in a Tesseract language and writes dst in the given format.
+ * step(done, total, state) is called after each page (state 4), before writing (11) and when
+ * done (0); it stops the work when it returns 0. 0 on success; on failure no file is left.
+ */
+static int convert(char **list, int count, const char *dst, const char *code, int format, int quality,
+                   int (*step)(int, int, int))
+{
+    TessResultRenderer *pdf = NULL;
+    char base[4096], part[4096 + 8], jpg_quality[16], *text, *t;
+    size_t size;
+    int i, ok = count > 0 && !engine(code);
+    FILE *mem;
+    if (!ok)
+        return -1;
+    snprintf(base, sizeof base, "%s.part", dst);
+    snprintf(part, sizeof part, "%s.pdf", base);
+    if (format >= PDF)
+    {
+        snprintf(jpg_quality, sizeof jpg_quality, "%d", quality > 0 ? quality : 85);
+        TessBaseAPISetVariable(api, "jpg_quality", jpg_quality);
+        pdf = TessPDFRendererCreate(base, TessBaseAPIGetDatapath(api), format == PDF_TEXT);
+        ok = pdf && TessResultRendererBeginDocument(pdf, "");
+    }
+    mem = open_memstream(&text, &size);
+    for (i = 0; ok && i < count; i++)
+    {
+        PIX *pix = pixRead(list[i]);
+        ok = pix && TessBaseAPIProcessPage(api, pix, i, list[i], NULL, 0, pdf);
+        if (ok && (t = TessBaseAPIGetUTF8Text(api)))
+        {
+            fputs(t, mem);
+            TessDeleteText(t);
+        }
+        pixDestroy(&pix);
+        ok = ok && step(i + 1, count, 4);
+    }
+    fclose(mem);
+    ok = ok && step(count, count, 11);
+    if (pdf)
+    {
+        ok = TessResultRendererEndDocument(pdf) && ok;
+        TessDeleteResultRenderer(pdf);
+    }
+    if (ok)
+        ok = format >= PDF ? !rename(part, dst) : format == DOCX ? write_docx(dst, text)
+            : format == XLSX ? write_xlsx(dst, text) : write_txt(dst, text);
+    remove(part);
+    if (!ok)
+        remove(dst);
+    free(text);
+    if (ok)
+        step(count, count, 0);
+    return ok ? 0 : -1;
+}
+
+/* IRIS SDK */
+
+int CmOCRSDK_Init(void)
+{
+    clear_list();
+    if (!api)
+        api = TessBaseAPICreate();
+    return 0;
+}
+
+int CmOCRSDK_UnInit(void)
+{
+    clear_list();
+    stop_engines();
+    return 0;
+}
+
+/* The installed Tesseract language at index (osd left out), or NULL. */
+static const char *language_at(int64_t index, int64_t *count)
+{
+    char **all = osd_engine() ? TessBaseAPIGetAvailableLanguagesAsVector(osd) : NULL;
+    static char name[256];
+    const char *found = NULL;
+    int i;
+    *count = 0;
+    for (i = 0; all && all[i]; i++)
+        if (strcmp(all[i], "osd") && (*count)++ == index)
+            found = strcpy(name, all[i]);
+    if (all)
+        TessDeleteTextArray(all);
+    return found;
+}
+
+int CmOCRSDK_GetLanguageCount(int64_t *count)
+{
+    language_at(-1, count);
+    return 0;
+}
+
+int CmOCRSDK_GetLanguageName(int index, char *name)
+{
+    int64_t count;
+    const char *found = index >= 0 ? language_at(index, &count) : NULL;
+    if (!found)
+        return -1;
+    strcpy(name, found);
+    return 0;
+}
+
+int CmOCRSDK_AddFileToRecognizeList(const char *path)
+{
+    char **grown = realloc(files, (nfiles + 1) * sizeof *files);
+    if (!grown)
+        return -1;
+    files = grown;
+    files[nfiles++] = strdup(path);
+    return 0;
+}
+
+static int iris_step(int done, int total, int state)
+{
+    return (!progress || progress(done, total, state, 0)) && !cancelled;
+}
+
+int CmOCRSDK_ConvertToFile(const char *dst, const char *language)
+{
+    int format = ext_is(dst, ".pdf") ? (pdf_type == 2 ? PDF_TEXT : PDF)
+        : ext_is(dst, ".docx") ? DOCX : ext_is(dst, ".xlsx") ? XLSX : TXT;
+    int ret;
+    cancelled = 0;
+    ret = convert(files, nfiles, dst, language, format, 0, iris_step);
+    clear_list();
+    return ret;
+}
+
+/* Turns src upright into dst. angle: the clockwise turn of src's text, 0 to find it with OSD. */
+int CmOCRSDK_DetectOrientation(const char *src, const char *dst, const char *language, int64_t angle)
+{
+    PIX *pix = pixRead(src), *upright;
+    int deg = (int)angle, ok = pix != NULL;
+    const char *script;
+    float conf;
+    (void)language;
+    if (ok && !deg)
+    {
+        ok = osd_engine() != NULL;
+        if (ok)
+        {
+            TessBaseAPISetImage2(osd, pix);
+            ok = TessBaseAPIDetectOrientationScript(osd, &deg, &conf, &script, &conf);
+        }
+        if (ok)
+            TessDeleteText((char *)script);
+    }
+    if (ok)
+    {
+        upright = pixRotateOrth(pix, (360 - deg % 360) / 90 % 4);
+        ok = upright && !pixWriteImpliedFormat(dst, upright, 0, 0);
+        pixDestroy(&upright);
+    }
+    pixDestroy(&pix);
+    return ok ? 0 : -1;
+}
+
+int CmOCRSDK_RegProgressBarCallBack(iris_callback callbackFun)
+{
+    progress = callbackFun;
+    return 0;
+}
+
+int CmOCRSDK_CancelProcess(void)
+{
+    cancelled = 1;
+    return 0;
+}
+
+int CmOCRSDK_SetPdfParameter(int type, int pdfversion, int count)
+{
+    (void)pdfversion;
+    (void)count;
+    pdf_type = type;
+    return 0;
+}
