@@ -1,7 +1,9 @@
 /*
- * Stand-in for the vendor OCR SDK OCR\CmOCRSDK_IRIS.dll, which can't be had here.
+ * Stand-in for the vendor OCR SDKs OCR\CmOCRSDK_IRIS.dll and CamSDK\MysherOCR.dll, which can't be had here:
+ * one library, laid out under both names.
  * It has only the functions that the C# code calls, with the ABI that its DllImports marshal,
  * and hands the work on: recognition, PDF and orientation to Tesseract, images to Leptonica,
+ * drawn text to Leptonica's built-in bitmap font (ASCII only, for the vendor's text rendering),
  * .xlsx to libxlsxwriter, .docx to a minimal OOXML package written with libzip.
  * The SDK holds global state: one caller at a time.
  */
@@ -16,6 +18,7 @@
 #include <zip.h>
 
 typedef int (*iris_callback)(int pos, int page, int state, int nThreadIndex);
+typedef void (*mysher_callback)(int current, int total);
 
 /* What a recognition writes. */
 enum { TXT, DOCX, XLSX, PDF, PDF_TEXT };
@@ -28,6 +31,12 @@ static int nfiles;
 static iris_callback progress;
 static volatile int cancelled;
 static int pdf_type = 1;
+static mysher_callback mysher_progress;
+#define MAX_LINES 1024
+static char *read_file;        /* the picture last read by mysher_ocr_jpg_rec, its lines and their boxes */
+static char *read_lines[MAX_LINES];
+static int read_boxes[MAX_LINES][4];
+static int read_count;
 
 /* Loads the engine for a Tesseract language (codes joined by '+'); 0 on success. */
 static int engine(const char *code)
@@ -339,4 +348,117 @@ int CmOCRSDK_SetPdfParameter(int type, int pdfversion, int count)
     (void)count;
     pdf_type = type;
     return 0;
+}
+
+/* Mysher SDK */
+
+int init(const char *lang)
+{
+    return !engine(lang);
+}
+
+int uninit(void)
+{
+    stop_engines();
+    return 1;
+}
+
+static int mysher_step(int done, int total, int state)
+{
+    if (state == 4 && mysher_progress)
+        mysher_progress(done, total);
+    return 1;
+}
+
+static int mysher_convert(char **infilename, int count, const char *dstPath, const char *lang, int format,
+                          int quality, mysher_callback callBackMysher)
+{
+    mysher_progress = callBackMysher;
+    return !convert(infilename, count, dstPath, lang, format, quality, mysher_step);
+}
+
+int mysher_ocr_txt(char **infilename, int count, const char *dstPath, const char *lang, mysher_callback callBackMysher)
+{
+    return mysher_convert(infilename, count, dstPath, lang, TXT, 0, callBackMysher);
+}
+
+int mysher_ocr_word(char **infilename, int count, const char *dstPath, const char *lang, mysher_callback callBackMysher)
+{
+    return mysher_convert(infilename, count, dstPath, lang, DOCX, 0, callBackMysher);
+}
+
+int mysher_ocr_table(char **infilename, int count, const char *dstPath, const char *lang, mysher_callback callBackMysher)
+{
+    return mysher_convert(infilename, count, dstPath, lang, XLSX, 0, callBackMysher);
+}
+
+/* type 2: the page image under the text; 1: text only. Quanlity: the JPEG quality of the page images. */
+unsigned char mysher_ocr_pdf(char **infilename, int count, const char *outfilename, int type, int Quanlity,
+                             const char *language, mysher_callback callBackMysher)
+{
+    return mysher_convert(infilename, count, outfilename, language, type == 1 ? PDF_TEXT : PDF, Quanlity,
+                          callBackMysher);
+}
+
+/* Recognises the picture and puts its text lines in data, held until the next call; how many, 0 on failure. */
+int mysher_ocr_jpg_rec(const char *infilename, char **data, const char *language)
+{
+    TessResultIterator *it;
+    PIX *pix;
+    char *text;
+    int *box;
+    free(read_file);
+    read_file = NULL;
+    while (read_count > 0)
+        free(read_lines[--read_count]);
+    if (engine(language) || !(pix = pixRead(infilename)))
+        return 0;
+    TessBaseAPISetImage2(api, pix);
+    if (!TessBaseAPIRecognize(api, NULL) && (it = TessBaseAPIGetIterator(api)))
+    {
+        do
+        {
+            text = TessResultIteratorGetUTF8Text(it, RIL_TEXTLINE);
+            box = read_boxes[read_count];
+            if (text)
+                text[strcspn(text, "\n")] = 0;
+            if (text && *text && TessPageIteratorBoundingBox(TessResultIteratorGetPageIteratorConst(it),
+                                                             RIL_TEXTLINE, box, box + 1, box + 2, box + 3))
+            {
+                data[read_count] = read_lines[read_count] = strdup(text);
+                read_count++;
+            }
+            TessDeleteText(text);
+        } while (read_count < MAX_LINES && TessResultIteratorNext(it, RIL_TEXTLINE));
+        TessResultIteratorDelete(it);
+    }
+    pixDestroy(&pix);
+    read_file = strdup(infilename);
+    return read_count;
+}
+
+/* Writes data[i] in place of line i of the picture last read by mysher_ocr_jpg_rec; 0 on success. */
+int mysher_ocr_jpg(const char *infilename, const char **data, const char *translateToLang)
+{
+    PIX *pix, *page;
+    int i, ok;
+    (void)translateToLang;
+    if (!read_file || strcmp(infilename, read_file) || !(pix = pixRead(infilename)))
+        return -1;
+    page = pixConvertTo32(pix);
+    for (i = 0; page && i < read_count; i++)
+    {
+        int *b = read_boxes[i], height = b[3] - b[1], size = height * 20 / 84 & ~1, pad = height / 8;
+        BOX *box = boxCreate(b[0] - pad, b[1] - pad, b[2] - b[0] + 2 * pad, height + 2 * pad);
+        L_BMF *font = bmfCreate(NULL, size < 4 ? 4 : size > 20 ? 20 : size);
+        pixSetInRect(page, box);
+        if (font)
+            pixSetTextline(page, font, data[i], 0x01010100, b[0], b[3] - height / 4, NULL, NULL);
+        bmfDestroy(&font);
+        boxDestroy(&box);
+    }
+    ok = page && !pixWriteImpliedFormat(infilename, page, 0, 0);
+    pixDestroy(&page);
+    pixDestroy(&pix);
+    return ok ? 0 : -1;
 }

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -42,6 +44,32 @@ namespace CmOcrService.Tests
         public static bool PdfHasImage(string pdf)
         {
             return Regex.IsMatch(Latin1(pdf), @"/Subtype\s*/Image");
+        }
+
+        /// <summary>
+        /// Whether a word is shown in the PDF's content streams, as the hex of its UTF-16 code units.
+        /// </summary>
+        public static bool PdfHoldsWord(string pdf, string word)
+        {
+            string hex = string.Concat(word.Select(c => ((int)c).ToString("X4")));
+            byte[] bytes = File.ReadAllBytes(pdf);
+            foreach (Match m in Regex.Matches(Encoding.Latin1.GetString(bytes), @"stream\r?\n"))
+            {
+                using var content = new ZLibStream(new MemoryStream(bytes, m.Index + m.Length, bytes.Length - m.Index - m.Length), CompressionMode.Decompress);
+                var text = new StreamReader(content, Encoding.Latin1);
+                try
+                {
+                    if (text.ReadToEnd().Contains(hex))
+                    {
+                        return true;
+                    }
+                }
+                catch (InvalidDataException)
+                {
+                    // not a deflated stream
+                }
+            }
+            return false;
         }
 
         private static string Latin1(string path)
