@@ -214,12 +214,10 @@ static int convert(char **list, int count, const char *dst, const char *code, in
         ok = TessResultRendererEndDocument(pdf) && ok;
         TessDeleteResultRenderer(pdf);
     }
-    if (ok)
-        ok = format >= PDF ? !rename(part, dst) : format == DOCX ? write_docx(dst, text)
-            : format == XLSX ? write_xlsx(dst, text) : write_txt(dst, text);
-    remove(part);
-    if (!ok)
+    if (ok && !(ok = format >= PDF ? !rename(part, dst) : format == DOCX ? write_docx(dst, text)
+                : format == XLSX ? write_xlsx(dst, text) : write_txt(dst, text)))
         remove(dst);
+    remove(part);
     free(text);
     if (ok)
         step(count, count, 0);
