@@ -304,7 +304,7 @@ int CmOCRSDK_DetectOrientation(const char *src, const char *dst, const char *lan
 {
     PIX *pix = pixRead(src), *upright;
     int deg = (int)angle, ok = pix != NULL;
-    const char *script;
+    const char *script;        /* the engine's own string: not freed here */
     float conf;
     (void)language;
     if (ok && !deg)
@@ -315,8 +315,6 @@ int CmOCRSDK_DetectOrientation(const char *src, const char *dst, const char *lan
             TessBaseAPISetImage2(osd, pix);
             ok = TessBaseAPIDetectOrientationScript(osd, &deg, &conf, &script, &conf);
         }
-        if (ok)
-            TessDeleteText((char *)script);
     }
     if (ok)
     {
