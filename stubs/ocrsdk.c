@@ -241,36 +241,29 @@ int CmOCRSDK_UnInit(void)
     return 0;
 }
 
-/* The installed Tesseract language at index (osd left out), or NULL. */
-static const char *language_at(int64_t index, int64_t *count)
+/* Counts the installed Tesseract languages (osd left out), and copies the one at index into name. */
+static int64_t languages(int64_t index, char *name)
 {
     char **all = osd_engine() ? TessBaseAPIGetAvailableLanguagesAsVector(osd) : NULL;
-    static char name[256];
-    const char *found = NULL;
+    int64_t count = 0;
     int i;
-    *count = 0;
     for (i = 0; all && all[i]; i++)
-        if (strcmp(all[i], "osd") && (*count)++ == index)
-            found = strcpy(name, all[i]);
+        if (strcmp(all[i], "osd") && count++ == index)
+            strcpy(name, all[i]);
     if (all)
         TessDeleteTextArray(all);
-    return found;
+    return count;
 }
 
 int CmOCRSDK_GetLanguageCount(int64_t *count)
 {
-    language_at(-1, count);
+    *count = languages(-1, NULL);
     return 0;
 }
 
 int CmOCRSDK_GetLanguageName(int index, char *name)
 {
-    int64_t count;
-    const char *found = index >= 0 ? language_at(index, &count) : NULL;
-    if (!found)
-        return -1;
-    strcpy(name, found);
-    return 0;
+    return index >= 0 && index < languages(index, name) ? 0 : -1;
 }
 
 int CmOCRSDK_AddFileToRecognizeList(const char *path)
