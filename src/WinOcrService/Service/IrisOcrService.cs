@@ -25,7 +25,7 @@ namespace CmOcrService.Impl
 
             for (int index = 0; index < langCount; index++)
             {
-                StringBuilder lang = new StringBuilder();
+                StringBuilder lang = new StringBuilder(256);
                 IrisOcrHelper.CmOCRSDK_GetLanguageName(index, lang);
                 string langname = lang.ToString();
                 langs.Add(index 	, langname);
