@@ -6,7 +6,7 @@ using Xunit;
 namespace CmOcrService.Tests
 {
     /// <summary>
-    /// J10: the native string helpers of MysherOcrService.
+    /// The native string helpers of MysherOcrService.
     /// </summary>
     public class StringHelperTests
     {
