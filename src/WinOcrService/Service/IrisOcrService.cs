@@ -27,8 +27,7 @@ namespace CmOcrService.Impl
             {
                 StringBuilder lang = new StringBuilder(256);
                 IrisOcrHelper.CmOCRSDK_GetLanguageName(index, lang);
-                string langname = lang.ToString();
-                langs.Add(index 	, langname);
+                langs.Add(index, lang.ToString());
             }
 
             return langs;
@@ -36,8 +35,7 @@ namespace CmOcrService.Impl
 
         int IOcrService.Recognize(List<string> srcImage, string dstPath, string language)
         {
-            int ret = OutputPdfSearchOrText(srcImage, dstPath, language);
-            return ret;
+            return OutputPdfSearchOrText(srcImage, dstPath, language);
         }
 
         int IOcrService.CancelRecognize()
@@ -162,8 +160,7 @@ namespace CmOcrService.Impl
 
         int IOcrService.Init(string lang)
         {
-            int ret = IrisOcrHelper.CmOCRSDK_Init();
-            return ret;
+            return IrisOcrHelper.CmOCRSDK_Init();
         }
 
         int IOcrService.UnInit()
