@@ -98,7 +98,7 @@ namespace CmOcrService.Impl
             return retVal;
         }
 
-        private string GetSimipleLang(string name)
+        private string GetSimpleLang(string name)
         {
             string val = string.Empty;
 
@@ -122,7 +122,7 @@ namespace CmOcrService.Impl
 
             IntPtr inFileInPtr = StringToUtf8Ptr(infilename);
             IntPtr[] temp = new IntPtr[1024];
-            int textCount = MysherOCRHelper.mysher_ocr_jpg_rec(inFileInPtr, temp, GetSimipleLang(language));
+            int textCount = MysherOCRHelper.mysher_ocr_jpg_rec(inFileInPtr, temp, GetSimpleLang(language));
             for (int i = 0; i < textCount; i++)
             {
                 result.Add(PtrToStringUtf8(temp[i]));
@@ -229,7 +229,7 @@ namespace CmOcrService.Impl
 
         int IOcrService.Init(string lang)
         {
-            var code = MysherOCRHelper.init(GetSimipleLang(lang));
+            var code = MysherOCRHelper.init(GetSimpleLang(lang));
             return code ? 0 : 1;
         }
 
@@ -264,21 +264,21 @@ namespace CmOcrService.Impl
 
             IntPtr[] listSrc = new IntPtr[srcImage.Count];
             var infilename = StringArrayToUtf8PtrArray(srcImage, out listSrc);
-            IntPtr dstPath2 = StringToUtf8Ptr(dstPath);
+            IntPtr dstPathPtr = StringToUtf8Ptr(dstPath);
             switch (outType)
             {
                 case Enum.OutTypeEnum.PdfSearchable:
                 case Enum.OutTypeEnum.PdfText:
-                    MysherOCRHelper.mysher_ocr_pdf(infilename, srcImage.Count, dstPath2, pdfType, compression, GetSimipleLang(language), processCallBack);
+                    MysherOCRHelper.mysher_ocr_pdf(infilename, srcImage.Count, dstPathPtr, pdfType, compression, GetSimpleLang(language), processCallBack);
                     break;
                 case Enum.OutTypeEnum.Docx:
-                    MysherOCRHelper.mysher_ocr_word(infilename, srcImage.Count, dstPath2, GetSimipleLang(language), processCallBack);
+                    MysherOCRHelper.mysher_ocr_word(infilename, srcImage.Count, dstPathPtr, GetSimpleLang(language), processCallBack);
                     break;
                 case Enum.OutTypeEnum.Xlsx:
-                    MysherOCRHelper.mysher_ocr_table(infilename, srcImage.Count, dstPath2, GetSimipleLang(language), processCallBack);
+                    MysherOCRHelper.mysher_ocr_table(infilename, srcImage.Count, dstPathPtr, GetSimpleLang(language), processCallBack);
                     break;
                 case Enum.OutTypeEnum.Txt:
-                    MysherOCRHelper.mysher_ocr_txt(infilename, srcImage.Count, dstPath2, GetSimipleLang(language), processCallBack);
+                    MysherOCRHelper.mysher_ocr_txt(infilename, srcImage.Count, dstPathPtr, GetSimpleLang(language), processCallBack);
                     break;
                 case Enum.OutTypeEnum.Epub:
                     break;
@@ -290,7 +290,7 @@ namespace CmOcrService.Impl
             }
 
             Marshal.FreeHGlobal(infilename);
-            Marshal.FreeHGlobal(dstPath2);
+            Marshal.FreeHGlobal(dstPathPtr);
 
             return 0;
         }
