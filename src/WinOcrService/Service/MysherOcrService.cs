@@ -1,8 +1,5 @@
-using CmOcrService.Impl;
 using System;
-using System.Collections.Concurrent; 
 using System.Collections.Generic; 
-using System.Linq;
 using System.Runtime.InteropServices; 
 using System.Text;
 using System.Xml.Linq;
@@ -48,7 +45,7 @@ namespace CmOcrService.Impl
             { "Malay", "ms" },                  //马来西亚
             { "Dutch", "nl" },                  //荷兰语
             { "Norwegian", "no" },                  //挪威
-            { "Polish", "pl" },                  //波. 兰语
+            { "Polish", "pl" },                  //波兰语
             { "Slovak", "sk" },                  //斯洛伐克语
             { "Slovenian", "sl" },                  //斯洛维尼亚语
             { "Albanian", "sq" },                  //阿尔巴尼亚语
@@ -229,8 +226,7 @@ namespace CmOcrService.Impl
 
         int IOcrService.Init(string lang)
         {
-            var code = MysherOCRHelper.init(GetSimpleLang(lang));
-            return code ? 0 : 1;
+            return MysherOCRHelper.init(GetSimpleLang(lang)) ? 0 : 1;
         }
 
         int IOcrService.UnInit()
@@ -260,9 +256,7 @@ namespace CmOcrService.Impl
 
         int IOcrService.Recognize(List<string> srcImage, string dstPath, string language)
         {
-            List<string> result = new List<string>();
-
-            IntPtr[] listSrc = new IntPtr[srcImage.Count];
+            IntPtr[] listSrc;
             var infilename = StringArrayToUtf8PtrArray(srcImage, out listSrc);
             IntPtr dstPathPtr = StringToUtf8Ptr(dstPath);
             switch (outType)
