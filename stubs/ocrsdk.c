@@ -381,11 +381,11 @@ int mysher_ocr_table(char **infilename, int count, const char *dstPath, const ch
     return mysher_convert(infilename, count, dstPath, lang, XLSX, 0, callBackMysher);
 }
 
-/* type 2: the page image under the text; 1: text only. Quanlity: the JPEG quality of the page images. */
-unsigned char mysher_ocr_pdf(char **infilename, int count, const char *outfilename, int type, int Quanlity,
+/* type 2: the page image under the text; 1: text only. quality: the JPEG quality of the page images. */
+unsigned char mysher_ocr_pdf(char **infilename, int count, const char *outfilename, int type, int quality,
                              const char *language, mysher_callback callBackMysher)
 {
-    return mysher_convert(infilename, count, outfilename, language, type == 1 ? PDF_TEXT : PDF, Quanlity,
+    return mysher_convert(infilename, count, outfilename, language, type == 1 ? PDF_TEXT : PDF, quality,
                           callBackMysher);
 }
 

@@ -43,7 +43,7 @@ namespace CmOcrService
 
         // convert to pdf
         [DllImport(OCRSDK_DLL_PATH, CallingConvention = CallingConvention.Cdecl)]
-        public extern static byte mysher_ocr_pdf(IntPtr infilename, int count, IntPtr outfilename, int type, int Quanlity, string language, OcrProcessCallBack.ProgressCallBackMysher callBackMysher);
+        public extern static byte mysher_ocr_pdf(IntPtr infilename, int count, IntPtr outfilename, int type, int quality, string language, OcrProcessCallBack.ProgressCallBackMysher callBackMysher);
 
         [DllImport(OCRSDK_DLL_PATH, CallingConvention = CallingConvention.Cdecl)]
         public extern static int mysher_ocr_jpg_rec(IntPtr infilename, IntPtr[] data, string language = "ch");
